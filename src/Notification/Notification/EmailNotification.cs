@@ -8,7 +8,7 @@ using System.Text;
 using System.IO;
 using System.Web.Hosting;
 using System.Security.Cryptography;
-using System.Data.Entity;
+using System.Net.Mime;
 using Attachment = System.Net.Mail.Attachment;
 
 namespace Jalredex.TicketingSystem.Notification
@@ -284,7 +284,6 @@ namespace Jalredex.TicketingSystem.Notification
                     {
                         Host = _emailConfig.SmtpServer,
                         EnableSsl = _emailConfig.EnableSSL,
-                        UseDefaultCredentials = true,
                         Credentials = networkCredential,
                         Port = _emailConfig.SmtpPort,
                         Timeout = 300000
@@ -347,7 +346,6 @@ namespace Jalredex.TicketingSystem.Notification
                     {
                         Host = _emailConfig.SmtpServer,
                         EnableSsl = _emailConfig.EnableSSL,
-                        UseDefaultCredentials = true,
                         Credentials = loginInfo,
                         Port = _emailConfig.SmtpPort,
                         Timeout = 300000
