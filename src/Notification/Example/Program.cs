@@ -61,7 +61,7 @@ namespace Jalredex.TicketingSystem.Example
                 IsSendEmail = true,
                 SurveyLink = "http://localhost/survey/TK-1001"
             };
-            INotification notification = new EmailNotification();
+            var notification = new EmailNotification();
             notification.SendNotification(ticket);
             notification.SendNotificationForEscalte(ticket, "Bob", "bob@example.com", "Printer is down.", "alice", "http://localhost/tickets/TK-1001");
             notification.SendEmailonComment(ticket, "bob@example.com", "Bob", "alice", "", "Toner ordered.");
@@ -69,7 +69,7 @@ namespace Jalredex.TicketingSystem.Example
             notification.SendEmailonCommentDelete(ticket, "bob@example.com", "Bob", "alice", "", "Toner arrives Monday.");
             ticket.Status = "Closed";
             notification.SendNotification(ticket);
-            new EmailNotification().SendEmail(new EmailModel
+            notification.SendEmail(new EmailModel
             {
                 FromAddress = "helpdesk@example.com",
                 ToAddress = "ann@example.com",
