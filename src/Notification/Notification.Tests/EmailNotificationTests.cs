@@ -29,9 +29,9 @@ namespace Jalredex.TicketingSystem.Notification.Tests
                 AddTemplate(db, "Hardware", "Ticket $ticket opened", "Dear $user, ticket $ticketnumber of $createddate");
                 AddTemplate(db, "Survey", "Ticket $ticket closed", "Dear $user, rate us at $SurveyLink");
                 AddTemplate(db, "EscalateTo", "Escalated $ticketnumber", "$escalatename: $ticketnumber $priority due $duedate, $notes");
-                AddTemplate(db, "Comment", "Comment on $ticketnumber", "$escalatename: $comment");
                 AddTemplate(db, "CommentEdit", "Comment edited on $ticketnumber", "$oldcomment is now $updatedcomment");
                 AddTemplate(db, "CommentDelete", "Comment deleted on $ticketnumber", "$comment was deleted");
+                AddTemplate(db, "Comment", "Comment on $ticketnumber", "$escalatename: $comment");
                 db.SaveChanges();
             }
         }
@@ -177,21 +177,22 @@ namespace Jalredex.TicketingSystem.Notification.Tests
         [Fact]
         public void SendEmail_MailsWithCcAndTicketNumber()
         {
-            new EmailNotification().SendEmail(new EmailModel
+            var sent = new EmailNotification().SendEmail(new EmailModel
             {
                 FromAddress = "helpdesk@example.com",
                 ToAddress = "ann@example.com",
                 Cc = "lead@example.com",
                 Subject = "Received",
-                Body = "Your ticket ${GeneratedTicketNo} is logged",
+                Body = "${GeneratedTicketNo} is logged",
                 TicketNum = "TK-1"
             });
 
+            Assert.True(sent);
             var mail = Received();
             Assert.Equal("ann@example.com", mail.To.Mailboxes.Single().Address);
             Assert.Equal("lead@example.com", mail.Cc.Mailboxes.Single().Address);
             Assert.Equal("[Ticketing System] TK-1 - Received", mail.Subject);
-            Assert.Equal("Your ticket TK-1 is logged", mail.HtmlBody.TrimEnd());
+            Assert.Equal("TK-1 is logged", mail.HtmlBody.TrimEnd());
         }
 
         [Fact]
@@ -200,6 +201,15 @@ namespace Jalredex.TicketingSystem.Notification.Tests
             new EmailNotification().SendEmail(new EmailModel { FromAddress = "helpdesk@example.com", ToAddress = "ann@example.com", Subject = "Hello", Body = "Hi" });
 
             Assert.Equal("Hello", Received().Subject);
+        }
+
+        [Fact]
+        public void SendEmail_SmtpServerDown_ReturnsFalse()
+        {
+            var notification = new EmailNotification();
+            _smtp.Stop();
+
+            Assert.False(notification.SendEmail(new EmailModel { FromAddress = "helpdesk@example.com", ToAddress = "ann@example.com", Subject = "Hello", Body = "Hi" }));
         }
     }
 }

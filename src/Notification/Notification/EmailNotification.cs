@@ -40,7 +40,7 @@ namespace Jalredex.TicketingSystem.Notification
         {
             using (var db = new Ralteto_DatabaseEntities())
             {
-                return db.EmailTemplates.FirstOrDefault(x => x.IsActive == true && x.EmailTemplateName.Contains(emailTemplate) && x.EmailTemplateType.TemplateType.Contains(emailTemplate));
+                return db.EmailTemplates.OrderBy(x => x.EmailTemplateName.Length).FirstOrDefault(x => x.IsActive == true && x.EmailTemplateName.Contains(emailTemplate) && x.EmailTemplateType.TemplateType.Contains(emailTemplate));
             }
         }
 
@@ -48,7 +48,7 @@ namespace Jalredex.TicketingSystem.Notification
         {
             using (var db = new Ralteto_DatabaseEntities())
             {
-                return db.Attachments.FirstOrDefault(x => x.AttachmentName.Contains(emailTemplate));
+                return db.Attachments.OrderBy(x => x.AttachmentName.Length).FirstOrDefault(x => x.AttachmentName.Contains(emailTemplate));
             }
         }
         public void SendNotificationForEscalte(uspGetTicketInfo_Result ticketticketInfo, string escalateTo, string emailTo, string notes, string userName, string hostUrl)
@@ -328,7 +328,7 @@ namespace Jalredex.TicketingSystem.Notification
                         });
 
                     message.Subject = !string.IsNullOrEmpty(email.TicketNum) ? "[Ticketing System] " + email.TicketNum + " - " + email.Subject : email.Subject;
-                    if (email.Body.IndexOf(@"${GeneratedTicketNo}") > 0)
+                    if (email.Body.IndexOf(@"${GeneratedTicketNo}") >= 0)
                     {
                         email.Body = email.Body.Replace(@"${GeneratedTicketNo}", email.TicketNum);
                     }
@@ -355,6 +355,7 @@ namespace Jalredex.TicketingSystem.Notification
             }
             catch (Exception ex)
             {
+                return false;
             }
             return true;
         }
