@@ -51,23 +51,23 @@ namespace Jalredex.TicketingSystem.Notification
                 return db.Attachments.OrderBy(x => x.AttachmentName.Length).FirstOrDefault(x => x.AttachmentName.Contains(emailTemplate));
             }
         }
-        public void SendNotificationForEscalte(uspGetTicketInfo_Result ticketticketInfo, string escalateTo, string emailTo, string notes, string userName, string hostUrl)
+        public void SendNotificationForEscalte(uspGetTicketInfo_Result ticketInfo, string escalateTo, string emailTo, string notes, string userName, string hostUrl)
         {
             EmailTemplate emailTemplate = null;
             emailTemplate = GetEmailTemplate("EscalateTo");
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
-            var weburl = "<a href='" + hostUrl + "' target='_blank'>" + ticketticketInfo.TicketNumber + "</a>";
+            var weburl = "<a href='" + hostUrl + "' target='_blank'>" + ticketInfo.TicketNumber + "</a>";
             builtHtmlBody.Replace("$escalatename", escalateTo);
             builtHtmlBody.Replace("$ticketnumber", weburl);
-            builtHtmlBody.Replace("$tickettype", ticketticketInfo.TicketType);
-            builtHtmlBody.Replace("$tickettopic", ticketticketInfo.TicketTopic);
-            builtHtmlBody.Replace("$status", ticketticketInfo.Status);
-            builtHtmlBody.Replace("$priority", ticketticketInfo.Priority);
-            builtHtmlBody.Replace("$duedate", ticketticketInfo.DueDate);
+            builtHtmlBody.Replace("$tickettype", ticketInfo.TicketType);
+            builtHtmlBody.Replace("$tickettopic", ticketInfo.TicketTopic);
+            builtHtmlBody.Replace("$status", ticketInfo.Status);
+            builtHtmlBody.Replace("$priority", ticketInfo.Priority);
+            builtHtmlBody.Replace("$duedate", ticketInfo.DueDate);
             builtHtmlBody.Replace("$notes", notes);
 
             var builtSubject = new StringBuilder(emailTemplate.Subject);
-            builtSubject.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
+            builtSubject.Replace("$ticketnumber", ticketInfo.TicketNumber);
 
             var mailSubject = builtSubject.ToString();
             var mailBody = builtHtmlBody.ToString();
@@ -84,7 +84,7 @@ namespace Jalredex.TicketingSystem.Notification
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
                 newHistory.Subject = mailSubject;
-                newHistory.TicketID = ticketticketInfo.TicketNumber;
+                newHistory.TicketID = ticketInfo.TicketNumber;
                 newHistory.ToAddress = emailTo;
                 newHistory.UserName = userName;
                 newHistory.EmailType = "Escalate";
@@ -94,7 +94,7 @@ namespace Jalredex.TicketingSystem.Notification
             }
         }
 
-        public void SendEmailonComment(uspGetTicketInfo_Result ticketticketInfo, string emailTo, string owner, string escalateTo, string notes, string comment, string oldComment = "")
+        public void SendEmailonComment(uspGetTicketInfo_Result ticketInfo, string emailTo, string owner, string escalateTo, string notes, string comment, string oldComment = "")
         {
             EmailTemplate emailTemplate = null;
             if (oldComment == "")
@@ -107,12 +107,12 @@ namespace Jalredex.TicketingSystem.Notification
             }
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
             builtHtmlBody.Replace("$escalatename", owner);
-            builtHtmlBody.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
-            builtHtmlBody.Replace("$tickettype", ticketticketInfo.TicketType);
-            builtHtmlBody.Replace("$tickettopic", ticketticketInfo.TicketTopic);
-            builtHtmlBody.Replace("$status", ticketticketInfo.Status);
-            builtHtmlBody.Replace("$priority", ticketticketInfo.Priority);
-            builtHtmlBody.Replace("$duedate", ticketticketInfo.DueDate);
+            builtHtmlBody.Replace("$ticketnumber", ticketInfo.TicketNumber);
+            builtHtmlBody.Replace("$tickettype", ticketInfo.TicketType);
+            builtHtmlBody.Replace("$tickettopic", ticketInfo.TicketTopic);
+            builtHtmlBody.Replace("$status", ticketInfo.Status);
+            builtHtmlBody.Replace("$priority", ticketInfo.Priority);
+            builtHtmlBody.Replace("$duedate", ticketInfo.DueDate);
             builtHtmlBody.Replace("$user ", escalateTo);
             builtHtmlBody.Replace("$notes", notes);
             if (oldComment == "")
@@ -126,7 +126,7 @@ namespace Jalredex.TicketingSystem.Notification
 
             }
             var builtSubject = new StringBuilder(emailTemplate.Subject);
-            builtSubject.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
+            builtSubject.Replace("$ticketnumber", ticketInfo.TicketNumber);
             var mailSubject = builtSubject.ToString();
             var mailBody = builtHtmlBody.ToString();
 
@@ -141,7 +141,7 @@ namespace Jalredex.TicketingSystem.Notification
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
                 newHistory.Subject = mailSubject;
-                newHistory.TicketID = ticketticketInfo.TicketNumber;
+                newHistory.TicketID = ticketInfo.TicketNumber;
                 newHistory.ToAddress = emailTo;
                 newHistory.UserName = escalateTo;
                 if (oldComment == "")
@@ -157,25 +157,25 @@ namespace Jalredex.TicketingSystem.Notification
             }
         }
 
-        public void SendEmailonCommentDelete(uspGetTicketInfo_Result ticketticketInfo, string emailTo, string owner, string escalateTo, string notes, string comment)
+        public void SendEmailonCommentDelete(uspGetTicketInfo_Result ticketInfo, string emailTo, string owner, string escalateTo, string notes, string comment)
         {
             EmailTemplate emailTemplate = null;
             emailTemplate = GetEmailTemplate("CommentDelete");
 
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
             builtHtmlBody.Replace("$escalatename", owner);
-            builtHtmlBody.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
-            builtHtmlBody.Replace("$tickettype", ticketticketInfo.TicketType);
-            builtHtmlBody.Replace("$tickettopic", ticketticketInfo.TicketTopic);
-            builtHtmlBody.Replace("$status", ticketticketInfo.Status);
-            builtHtmlBody.Replace("$priority", ticketticketInfo.Priority);
-            builtHtmlBody.Replace("$duedate", ticketticketInfo.DueDate);
+            builtHtmlBody.Replace("$ticketnumber", ticketInfo.TicketNumber);
+            builtHtmlBody.Replace("$tickettype", ticketInfo.TicketType);
+            builtHtmlBody.Replace("$tickettopic", ticketInfo.TicketTopic);
+            builtHtmlBody.Replace("$status", ticketInfo.Status);
+            builtHtmlBody.Replace("$priority", ticketInfo.Priority);
+            builtHtmlBody.Replace("$duedate", ticketInfo.DueDate);
             builtHtmlBody.Replace("$user ", escalateTo);
             builtHtmlBody.Replace("$notes", notes);
             builtHtmlBody.Replace("$comment", comment);
 
             var builtSubject = new StringBuilder(emailTemplate.Subject);
-            builtSubject.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
+            builtSubject.Replace("$ticketnumber", ticketInfo.TicketNumber);
             var mailSubject = builtSubject.ToString();
             var mailBody = builtHtmlBody.ToString();
 
@@ -190,7 +190,7 @@ namespace Jalredex.TicketingSystem.Notification
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
                 newHistory.Subject = mailSubject;
-                newHistory.TicketID = ticketticketInfo.TicketNumber;
+                newHistory.TicketID = ticketInfo.TicketNumber;
                 newHistory.ToAddress = emailTo;
                 newHistory.UserName = escalateTo;
                 newHistory.EmailType = "Comment Deleted";
@@ -200,33 +200,33 @@ namespace Jalredex.TicketingSystem.Notification
             }
         }
 
-        public void SendNotification(uspGetTicketInfo_Result ticketticketInfo)
+        public void SendNotification(uspGetTicketInfo_Result ticketInfo)
         {
             EmailTemplate emailTemplate = null;
-            if (ticketticketInfo.Status.ToLower() == "closed")
+            if (ticketInfo.Status.ToLower() == "closed")
             {
-                if (!string.IsNullOrWhiteSpace(ticketticketInfo.SurveyLink))
+                if (!string.IsNullOrWhiteSpace(ticketInfo.SurveyLink))
                     emailTemplate = GetEmailTemplate("Survey");
             }
-            else if (ticketticketInfo.IsSendEmail)
-                emailTemplate = GetEmailTemplate(ticketticketInfo.TicketTopic);
+            else if (ticketInfo.IsSendEmail)
+                emailTemplate = GetEmailTemplate(ticketInfo.TicketTopic);
 
             if (emailTemplate == null)
                 return;
 
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
-            builtHtmlBody.Replace("$ticketnumber", ticketticketInfo.TicketNumber);
-            builtHtmlBody.Replace("$createddate", ticketticketInfo.Date);
-            builtHtmlBody.Replace("$user", ticketticketInfo.ContactFirstName + ' ' + ticketticketInfo.ContactLastName);
-            builtHtmlBody.Replace("$SurveyLink", ticketticketInfo.SurveyLink);
+            builtHtmlBody.Replace("$ticketnumber", ticketInfo.TicketNumber);
+            builtHtmlBody.Replace("$createddate", ticketInfo.Date);
+            builtHtmlBody.Replace("$user", ticketInfo.ContactFirstName + ' ' + ticketInfo.ContactLastName);
+            builtHtmlBody.Replace("$SurveyLink", ticketInfo.SurveyLink);
 
             var builtSubject = new StringBuilder(emailTemplate.Subject);
-            builtSubject.Replace("$ticket", ticketticketInfo.TicketNumber);
+            builtSubject.Replace("$ticket", ticketInfo.TicketNumber);
             var mailSubject = builtSubject.ToString();
             var mailBody = builtHtmlBody.ToString();
 
-            if (!string.IsNullOrWhiteSpace(ticketticketInfo.Email))
-                SendEmail(ticketticketInfo.Email, mailSubject, mailBody, emailTemplate.EmailTemplateName);
+            if (!string.IsNullOrWhiteSpace(ticketInfo.Email))
+                SendEmail(ticketInfo.Email, mailSubject, mailBody, emailTemplate.EmailTemplateName);
         }
 
         private void SendEmail(string to, string subject, string body, string emailTemplateName)
