@@ -53,8 +53,7 @@ namespace Jalredex.TicketingSystem.Notification
         }
         public void SendNotificationForEscalte(uspGetTicketInfo_Result ticketInfo, string escalateTo, string emailTo, string notes, string userName, string hostUrl)
         {
-            EmailTemplate emailTemplate = null;
-            emailTemplate = GetEmailTemplate("EscalateTo");
+            var emailTemplate = GetEmailTemplate("EscalateTo");
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
             var weburl = "<a href='" + hostUrl + "' target='_blank'>" + ticketInfo.TicketNumber + "</a>";
             builtHtmlBody.Replace("$escalatename", escalateTo);
@@ -159,8 +158,7 @@ namespace Jalredex.TicketingSystem.Notification
 
         public void SendEmailonCommentDelete(uspGetTicketInfo_Result ticketInfo, string emailTo, string owner, string escalateTo, string notes, string comment)
         {
-            EmailTemplate emailTemplate = null;
-            emailTemplate = GetEmailTemplate("CommentDelete");
+            var emailTemplate = GetEmailTemplate("CommentDelete");
 
             var builtHtmlBody = new StringBuilder(emailTemplate.EmailTemplateBody);
             builtHtmlBody.Replace("$escalatename", owner);
@@ -255,8 +253,7 @@ namespace Jalredex.TicketingSystem.Notification
                                 mailMessage.IsBodyHtml = true;
                                 Attachment img = new Attachment(path);
                                 mailMessage.Attachments.Add(img);
-                                string img_contentID = "Image";
-                                img.ContentId = img_contentID;
+                                img.ContentId = "Image";
                                 img.ContentDisposition.Inline = true;
                                 img.ContentDisposition.DispositionType = DispositionTypeNames.Inline;
                             }
@@ -353,7 +350,7 @@ namespace Jalredex.TicketingSystem.Notification
                     smtpClient.Send(message);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -362,13 +359,8 @@ namespace Jalredex.TicketingSystem.Notification
 
         public string DecrytedString(string str)
         {
-            byte[] b;
-            string decrypted = string.Empty;
-
-
-            b = Convert.FromBase64String(str);
-            decrypted = System.Text.Encoding.Unicode.GetString(b, 0, b.ToArray().Length);
-            return decrypted;
+            var b = Convert.FromBase64String(str);
+            return System.Text.Encoding.Unicode.GetString(b, 0, b.Length);
         }
 
         public string EncryptDecrypt(string str)
