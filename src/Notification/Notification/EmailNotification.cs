@@ -44,7 +44,7 @@ namespace Jalredex.TicketingSystem.Notification
             }
         }
 
-        private EntityModel.Attachment GetAttachmetPath(string emailTemplate)
+        private EntityModel.Attachment GetAttachment(string emailTemplate)
         {
             using (var db = new Ralteto_DatabaseEntities())
             {
@@ -233,7 +233,7 @@ namespace Jalredex.TicketingSystem.Notification
             {
                 using (MailMessage mailMessage = new MailMessage(_emailConfig.EmailUserName, to))
                 {
-                    string attachmentPath = GetAttachmetPath(emailTemplateName) != null ? GetAttachmetPath(emailTemplateName).AttchmentPath : string.Empty;
+                    string attachmentPath = GetAttachment(emailTemplateName) != null ? GetAttachment(emailTemplateName).AttchmentPath : string.Empty;
                     if (!string.IsNullOrEmpty(attachmentPath))
                     {
                         try
