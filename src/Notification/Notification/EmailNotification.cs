@@ -78,7 +78,7 @@ namespace Jalredex.TicketingSystem.Notification
             using (var db = new Ralteto_DatabaseEntities())
             {
                 var newHistory = new EmailHistory();
-                newHistory.Attachments = String.Join(",", new string[] { string.Empty });
+                newHistory.Attachments = string.Empty;
                 newHistory.Body = mailBody;
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
@@ -135,7 +135,7 @@ namespace Jalredex.TicketingSystem.Notification
             using (var db = new Ralteto_DatabaseEntities())
             {
                 var newHistory = new EmailHistory();
-                newHistory.Attachments = String.Join(",", new string[] { string.Empty });
+                newHistory.Attachments = string.Empty;
                 newHistory.Body = mailBody;
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
@@ -183,7 +183,7 @@ namespace Jalredex.TicketingSystem.Notification
             using (var db = new Ralteto_DatabaseEntities())
             {
                 var newHistory = new EmailHistory();
-                newHistory.Attachments = String.Join(",", new string[] { string.Empty });
+                newHistory.Attachments = string.Empty;
                 newHistory.Body = mailBody;
                 newHistory.CreatedOn = DateTime.Now.Date;
                 newHistory.FromAddress = _emailConfig.EmailUserName;
